@@ -19,7 +19,7 @@ public class ZenDeskUtils
 
     public static ArrayList GetZenDeskRecentTickets(data dta, EventLog eventLog1, ArrayList knownTickets, string uid, string pwd, DateTime since)
     {
-        ZendeskApi_v2.ZendeskApi api = new ZendeskApi_v2.ZendeskApi("https://helpdesk.example/api/v2", uid, pwd);
+        ZendeskApi_v2.ZendeskApi api = new ZendeskApi_v2.ZendeskApi(System.Configuration.ConfigurationManager.AppSettings["ZendeskApiUrl"], uid, pwd);
 
         if (api == null)
             return null;
@@ -97,7 +97,7 @@ public class ZenDeskUtils
                         for (int k = 0; k < noteArr.Count; k++)
                         {
                             ZenTicketNote ztmpNote = (ZenTicketNote)noteArr[k];
-                            string noteTxt = RemoveQuotes(ztmpNote.GetNoteText());
+                            string noteTxt = ztmpNote.GetNoteText();
                             if (noteTxt.Length > 2048)
                                 noteTxt = ChopEscaped(noteTxt, 2048) + "...";
                             strQuery = "INSERT INTO STARTRAK.ZENTICKETNOTES VALUES('" +
@@ -343,6 +343,7 @@ public class ZenTicket
         SetStatus(status);
         SetPriority(priority);
         SetSQEngineer(sqEngineer);
+        notes = new ArrayList();
         ignoredNoteID = "0";
         ignoreAll = false;
     }
