@@ -41,7 +41,7 @@ public class ChilkatMail
         }
         catch (Exception ex)
         {
-            eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+            eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             return null;
         }
 

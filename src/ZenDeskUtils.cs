@@ -83,8 +83,6 @@ public class ZenDeskUtils
 
                     strQuery = "DELETE FROM STARTRAK.ZENTICKETNOTES WHERE TICKETID = '" + RemoveQuotes(zenticket.Id.ToString()) + "'";
                     ToSend.Add(strQuery);
-                    dta.ExecuteTransaction(ToSend);
-                    ToSend.Clear();
 
                     ArrayList noteArr = GetNotes(eventLog1, api, zenticket.Id);
 
@@ -106,15 +104,15 @@ public class ZenDeskUtils
                             ToSend.Add(strQuery);
                         }
                     }
-                    if (ToSend.Count > 0)
+                    if (ToSend.Count > 1)
                         dta.ExecuteTransaction(ToSend);
                 }
             }
         }
         catch (Exception ex)
         {
-            eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
-            throw new Exception("Exception adding ticket: " + ex.Message);
+            eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
+            throw new Exception("Exception adding ticket: " + ex.Message, ex);
         }
 
         return al;
@@ -150,7 +148,7 @@ public class ZenDeskUtils
                     }
                     catch (Exception ex)
                     {
-                        eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+                        eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
                     }
                 }
 
@@ -163,7 +161,7 @@ public class ZenDeskUtils
         catch (Exception ex)
         {
             if (!ex.Message.ToLower().Contains("not found"))
-                eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+                eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
         }
         return al;
     }
@@ -199,6 +197,7 @@ public class ZenDeskUtils
         sorttable.Columns.Add("EMAIL");
         sorttable.Columns.Add("CREATED");
         sorttable.Columns.Add("LASTUPDATED");
+        sorttable.Columns.Add("SORTDATE", typeof(DateTime));
 
         for (int i = 0; i < al.Count; i++)
         {
@@ -265,12 +264,12 @@ public class ZenDeskUtils
 
             sorttable.Rows.Add(tmpTicket.GetTicketId(), latestNoteId, upDate, tmpTicket.GetOrgName(), tmpTicket.GetSubject(),
                                latestComment, tmpTicket.GetSQEngineer(), tmpTicket.GetPriority(), tmpTicket.GetStatus(),
-                               tmpTicket.GetRequesterName(), tmpTicket.GetRequesterEmail(), tmpTicket.GetCreated(), tmpTicket.GetLastUpdate());
+                               tmpTicket.GetRequesterName(), tmpTicket.GetRequesterEmail(), tmpTicket.GetCreated(), tmpTicket.GetLastUpdate(), tmpDate);
 
         }
 
         //sort ticket by lastupdated DESC
-        DataRow[] tmprows = sorttable.Select("STATUS IN ('Open', 'Pending', 'New', 'Solved', 'Closed')", "LASTUPDATED DESC");
+        DataRow[] tmprows = sorttable.Select("STATUS IN ('Open', 'Pending', 'New', 'Solved', 'Closed')", "SORTDATE DESC, LASTUPDATED DESC");
 
         for (int i = 0; i < tmprows.Length; i++)
         {

@@ -99,6 +99,7 @@ namespace WindowsZenSVC
             m_mainTimer = new System.Timers.Timer();
             m_mainTimer.Interval = 60000;        //once per minute
             m_mainTimer.Elapsed += new System.Timers.ElapsedEventHandler(m_mainTimer_Elapsed);
+            m_mainTimer.AutoReset = false;
             m_mainTimer.Start();
 
             m_timerTaskSuccess = false;
@@ -135,7 +136,7 @@ namespace WindowsZenSVC
             }
             catch (Exception ex)
             {
-                eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+                eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             }
 
             isRunning = false;
@@ -193,7 +194,7 @@ namespace WindowsZenSVC
             }
             catch (Exception ex)
             {
-                eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+                eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             }
         }
 
@@ -230,6 +231,8 @@ namespace WindowsZenSVC
 
                 if (zenalert.Count > 0)
                 {
+                    DateTime lastChecked = m_lastChecked;
+                    int numKnown = m_tickets.Count;
                     m_lastChecked = DateTime.Now;
                     m_lastChecked = m_lastChecked.AddMinutes(-5);
 
@@ -271,7 +274,11 @@ namespace WindowsZenSVC
                     if (ToSend.Count > 0)
                     {
                         if (!dta.ExecuteTransaction(ToSend))
+                        {
                             eventLog1.WriteEntry("Database failure applying tickets!", EventLogEntryType.Error);
+                            m_tickets.RemoveRange(numKnown, m_tickets.Count - numKnown);
+                            m_lastChecked = lastChecked;
+                        }
                     }
                 }
             }
@@ -280,14 +287,14 @@ namespace WindowsZenSVC
                 if (ex.Message.Contains("Use a start_time older than 5 minutes"))
                 {
                     if (m_mainTimer.Interval <= 60000)
-                        eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Warning);
+                        eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Warning);
                 }
                 else if (ex.Message.Contains("APIRateLimitExceeded"))
                 {
                     eventLog1.WriteEntry("APIRateLimitExceeded - Service will retry within 5 minutes. " + Environment.NewLine + ex.Message, EventLogEntryType.Warning);
                 }
                 else
-                    eventLog1.WriteEntry(ex.Message + Environment.NewLine + Environment.StackTrace.ToString(), EventLogEntryType.Error);
+                    eventLog1.WriteEntry(ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             }
         }
 

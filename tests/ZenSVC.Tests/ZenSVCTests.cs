@@ -5,6 +5,8 @@ using System.Data;
 using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -99,6 +101,21 @@ public class ZenSVCTests
         Assert.Equal(1, Count("ZENTICKETNOTES"));
         Assert.Equal("2", Sql("SELECT NOTEID FROM STARTRAK.ZENTICKETNOTES WHERE TICKETID = '101'"));
         Assert.Equal("it's " + new string('n', 2042) + "...", Sql("SELECT NOTETEXT FROM STARTRAK.ZENTICKETNOTES WHERE TICKETID = '101'"));
+    }
+
+    [Fact]
+    public void TimerRunsOneAtATime()
+    {
+        WriteTickets(Ticket(103, "Fax", "open", DateTime.UtcNow, Comment(1, "first")));
+        using (TestService service = new TestService())
+        {
+            FieldInfo timer = typeof(WindowsZenSVC.ZenSVC).GetField("m_mainTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((System.Timers.Timer)timer.GetValue(service)).Interval = 1;
+            Thread.Sleep(2000);
+        }
+        Thread.Sleep(1000);
+
+        Assert.Equal(1, Count("ZENTICKETS"));
     }
 
     [Fact]
