@@ -104,7 +104,7 @@ public class ZenDeskUtils
                             ToSend.Add(strQuery);
                         }
                     }
-                    if (ToSend.Count > 1)
+                    if (noteArr.Count > 0)
                         dta.ExecuteTransaction(ToSend);
                 }
             }
