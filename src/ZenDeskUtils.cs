@@ -1,15 +1,8 @@
-using ZendeskApi_v2.Models.Activities;
-using ZendeskApi_v2.Models.Search;
 using ZendeskApi_v2.Models.Shared;
 using ZendeskApi_v2.Models.Tickets;
-using ZendeskApi_v2.Requests;
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Linq;
-using System.Security.Cryptography.X509Certificates;
-using System.Diagnostics.Eventing.Reader;
-using System.Net.Security;
 using System.Data;
 
 public class ZenDeskUtils

@@ -126,14 +126,3 @@ namespace ZendeskApi_v2.Models.Requests
         public IList<Comment> Comments { get; set; }
     }
 }
-
-// ZenDeskUtils.cs names these namespaces in its usings and calls nothing in them.
-namespace ZendeskApi_v2.Models.Activities
-{
-    internal static class NamedByUsings { }
-}
-
-namespace ZendeskApi_v2.Models.Search
-{
-    internal static class NamedByUsings { }
-}

@@ -2,14 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.ComponentModel.Design;
 using System.Configuration.Install;
 using System.Diagnostics;
-using System.Linq;
-using System.Reflection;
 using System.ServiceProcess;
 using System.Timers;
-using System.Threading;
 
 namespace WindowsZenSVC
 {
