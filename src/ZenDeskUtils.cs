@@ -25,13 +25,12 @@ public class ZenDeskUtils
                 dta = new data();
 
             TicketExportResponse tickets = api.Tickets.GetIncrementalTicketExport(since);
-            string blank = "blank";
-            al.Add(blank);
+            al.Add("blank");
 
             for (int i = 0; i < tickets.Results.Count; i++)
             {
                 bool padd = false;
-                TicketExportResult zenticket = (TicketExportResult)tickets.Results[i];
+                TicketExportResult zenticket = tickets.Results[i];
                 string zenTicketId = RemoveQuotes(zenticket.Id.ToString());
                 for (int j = 0; j < knownTickets.Count; j++)
                 {
@@ -135,7 +134,7 @@ public class ZenDeskUtils
                         al.Clear();
                     try
                     {
-                        ZenTicketNote tmpNote = new ZenTicketNote(RemoveQuotes(request_comments.Comments[i].Id.ToString()), RemoveQuotes(request_comments.Comments[i].Body.ToString()),
+                        ZenTicketNote tmpNote = new ZenTicketNote(RemoveQuotes(request_comments.Comments[i].Id.ToString()), RemoveQuotes(request_comments.Comments[i].Body),
                                                                   request_comments.Comments[i].CreatedAt.ToString());
                         al.Add(tmpNote);
                     }

@@ -120,8 +120,7 @@ namespace WindowsZenSVC
                 if (ClearTables(dta))
                 {
                     m_numTickets = 0;
-                    m_lastChecked = DateTime.Now;
-                    m_lastChecked = m_lastChecked.AddHours(-168);
+                    m_lastChecked = DateTime.Now.AddHours(-168);
                     m_tickets.Clear();
                     m_tickets = new ArrayList();
                 }
@@ -229,8 +228,7 @@ namespace WindowsZenSVC
                 {
                     DateTime lastChecked = m_lastChecked;
                     int numKnown = m_tickets.Count;
-                    m_lastChecked = DateTime.Now;
-                    m_lastChecked = m_lastChecked.AddMinutes(-5);
+                    m_lastChecked = DateTime.Now.AddMinutes(-5);
 
                     ArrayList ToSend = new ArrayList();
                     for (int i = 1; i < zenalert.Count; i++)
