@@ -29,24 +29,24 @@ public class ZenDeskUtils
 
             for (int i = 0; i < tickets.Results.Count; i++)
             {
-                bool padd = false;
+                bool known = false;
                 TicketExportResult zenticket = tickets.Results[i];
-                string zenTicketId = RemoveQuotes(zenticket.Id.ToString());
+                string zenTicketId = EscapeQuotes(zenticket.Id.ToString());
                 for (int j = 0; j < knownTickets.Count; j++)
                 {
                     if (zenTicketId == knownTickets[j].ToString())
                     {
-                        padd = true;
+                        known = true;
                         break;
                     }
                 }
 
-                if (!padd)
+                if (!known)
                 {
-                    ZenTicket newTicket = new ZenTicket(RemoveQuotes(zenticket.OrganizationName), RemoveQuotes(zenticket.SubmitterName),
-                                      RemoveQuotes(zenticket.ReqEmail), RemoveQuotes(zenticket.Id.ToString()), RemoveQuotes(zenticket.CreatedAt),
-                                      RemoveQuotes(zenticket.UpdatedAt), RemoveQuotes(zenticket.Subject), RemoveQuotes(zenticket.Status),
-                                      RemoveQuotes(zenticket.Priority), RemoveQuotes(zenticket.AssigneeName));
+                    ZenTicket newTicket = new ZenTicket(EscapeQuotes(zenticket.OrganizationName), EscapeQuotes(zenticket.SubmitterName),
+                                      EscapeQuotes(zenticket.ReqEmail), EscapeQuotes(zenticket.Id.ToString()), EscapeQuotes(zenticket.CreatedAt),
+                                      EscapeQuotes(zenticket.UpdatedAt), EscapeQuotes(zenticket.Subject), EscapeQuotes(zenticket.Status),
+                                      EscapeQuotes(zenticket.Priority), EscapeQuotes(zenticket.AssigneeName));
 
                     ArrayList noteArr = GetNotes(eventLog1, api, zenticket.Id);
                     if (noteArr.Count > 0)
@@ -66,14 +66,14 @@ public class ZenDeskUtils
                         dta = new data();
 
                     ArrayList ToSend = new ArrayList();
-                    string strQuery = "UPDATE STARTRAK.ZENTICKETS SET UPDATED = '" + RemoveQuotes(zenticket.UpdatedAt) +
-                                      "', STATUS = '" + RemoveQuotes(zenticket.Status) + "' WHERE ID = '" +
-                                      RemoveQuotes(zenticket.Id.ToString()) + "'";
+                    string strQuery = "UPDATE STARTRAK.ZENTICKETS SET UPDATED = '" + EscapeQuotes(zenticket.UpdatedAt) +
+                                      "', STATUS = '" + EscapeQuotes(zenticket.Status) + "' WHERE ID = '" +
+                                      EscapeQuotes(zenticket.Id.ToString()) + "'";
                     ToSend.Add(strQuery);
                     dta.ExecuteTransaction(ToSend);
                     ToSend.Clear();
 
-                    strQuery = "DELETE FROM STARTRAK.ZENTICKETNOTES WHERE TICKETID = '" + RemoveQuotes(zenticket.Id.ToString()) + "'";
+                    strQuery = "DELETE FROM STARTRAK.ZENTICKETNOTES WHERE TICKETID = '" + EscapeQuotes(zenticket.Id.ToString()) + "'";
                     ToSend.Add(strQuery);
 
                     ArrayList noteArr = GetNotes(eventLog1, api, zenticket.Id);
@@ -91,7 +91,7 @@ public class ZenDeskUtils
                             if (noteTxt.Length > 2048)
                                 noteTxt = ChopEscaped(noteTxt, 2048) + "...";
                             strQuery = "INSERT INTO STARTRAK.ZENTICKETNOTES VALUES('" +
-                                       RemoveQuotes(zenticket.Id.ToString()) + "', '" + ztmpNote.GetNoteID() + "', '" + noteTxt +
+                                       EscapeQuotes(zenticket.Id.ToString()) + "', '" + ztmpNote.GetNoteID() + "', '" + noteTxt +
                                        "', '" + ztmpNote.GetCreated() + "')";
                             ToSend.Add(strQuery);
                         }
@@ -134,7 +134,7 @@ public class ZenDeskUtils
                         al.Clear();
                     try
                     {
-                        ZenTicketNote tmpNote = new ZenTicketNote(RemoveQuotes(request_comments.Comments[i].Id.ToString()), RemoveQuotes(request_comments.Comments[i].Body),
+                        ZenTicketNote tmpNote = new ZenTicketNote(EscapeQuotes(request_comments.Comments[i].Id.ToString()), EscapeQuotes(request_comments.Comments[i].Body),
                                                                   request_comments.Comments[i].CreatedAt.ToString());
                         al.Add(tmpNote);
                     }
@@ -277,7 +277,7 @@ public class ZenDeskUtils
         return new ArrayList();
     }
 
-    protected static string RemoveQuotes(string strin)
+    protected static string EscapeQuotes(string strin)
     {
         strin = strin.Replace("'", "''");
         strin = strin.Replace("\\", "\\\\");

@@ -216,24 +216,24 @@ namespace WindowsZenSVC
 
                 DateTime dtCheck2 = System.DateTime.Now.ToLocalTime();
 
-                ArrayList zenalert = ZenDeskUtils.GetZenDeskRecentTickets(dta, eventLog1, m_tickets, "zendesk.user@mail.example", "<password>",
+                ArrayList recentTickets = ZenDeskUtils.GetZenDeskRecentTickets(dta, eventLog1, m_tickets, "zendesk.user@mail.example", "<password>",
                                                                           m_lastChecked);
 
-                m_numTickets += zenalert.Count - 1;
+                m_numTickets += recentTickets.Count - 1;
 
                 if ((currentMin % 3) == 0)
                     eventLog1.WriteEntry("Processing " + m_numTickets + " ZenDesk tickets at " + dtCheck2);
 
-                if (zenalert.Count > 0)
+                if (recentTickets.Count > 0)
                 {
                     DateTime lastChecked = m_lastChecked;
                     int numKnown = m_tickets.Count;
                     m_lastChecked = DateTime.Now.AddMinutes(-5);
 
                     ArrayList ToSend = new ArrayList();
-                    for (int i = 1; i < zenalert.Count; i++)
+                    for (int i = 1; i < recentTickets.Count; i++)
                     {
-                        ZenTicket tmpTicket = (ZenTicket)zenalert[i];
+                        ZenTicket tmpTicket = (ZenTicket)recentTickets[i];
                         if (tmpTicket != null)
                         {
                             m_tickets.Add(tmpTicket.GetTicketId());
