@@ -95,9 +95,8 @@ public class ZenDeskUtils
                                        "', '" + ztmpNote.GetCreated() + "')";
                             ToSend.Add(strQuery);
                         }
-                    }
-                    if (noteArr.Count > 0)
                         dta.ExecuteTransaction(ToSend);
+                    }
                 }
             }
         }
